@@ -29,7 +29,7 @@ public static class ArkTunNativeDeployment
     private static bool shellHistoryTruncated;
     private static string auxiliarySelfHash;
     private static AuxiliaryDiagnostic auxiliaryDiagnostic;
-    private static readonly string[] Allowed = {
+    internal static readonly string[] Allowed = {
         "tun_elevated_host.ps1", "TalneRia.exe", "libarknet.dll", "wintun.dll"
     };
     private static readonly string[] Transient = {
@@ -865,7 +865,7 @@ public static class ArkTunNativeDeployment
         }
     }
 
-    private static void ClearReadOnly(string path)
+    internal static void ClearReadOnly(string path)
     {
         if (File.Exists(path)) File.SetAttributes(path, File.GetAttributes(path) & ~FileAttributes.ReadOnly);
     }
@@ -997,7 +997,7 @@ public static class ArkTunNativeDeployment
         }
     }
 
-    private static void AssertServiceRegistration(string codeDir)
+    internal static void AssertServiceRegistration(string codeDir)
     {
         var manager = OpenSCManager(null, null, 0x0001);
         if (manager == IntPtr.Zero) throw NativeError();
@@ -1147,7 +1147,7 @@ public static class ArkTunNativeDeployment
     /// Reuse requires an exact, clean verification: matching schema and protocols, trusted flags,
     /// action "reuse", no changed files, no mismatches and no failure fields.
     /// </summary>
-    private static bool VerifiedForReuse(Dictionary<string, object> result, int protocol)
+    internal static bool VerifiedForReuse(Dictionary<string, object> result, int protocol)
     {
         var changed = ResultValue(result, "changedFiles") as string[];
         var mismatches = ResultValue(result, "mismatchReasons") as string[];
@@ -2562,7 +2562,7 @@ public static class ArkTunNativeDeployment
         finally { Marshal.FreeHGlobal(buffer); }
     }
 
-    private static string AuxiliaryImageHash(string path)
+    internal static string AuxiliaryImageHash(string path)
     {
         ArkTunNativeSecurity.AssertNoReparse(path);
         using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))

@@ -162,7 +162,7 @@ namespace ArkTunHostImplementation {
             RefreshDiagnosticSetting();
             if(!diagnosticsEnabled) return new Dictionary<string,object>{{"lines",new List<string>()},{"dropped",0L}};
             SnapshotPendingKernelStderr();
-            List<string> lines=new List<string>(); long dropped; lock(diagnosticGate){dropped=diagnosticDropped;}
+            List<string> lines; long dropped; lock(diagnosticGate){lines=new List<string>(diagnosticRecent);dropped=diagnosticDropped;}
             return new Dictionary<string,object>{{"lines",lines},{"dropped",dropped}};
         }
         private void CaptureKernelStderr() {
