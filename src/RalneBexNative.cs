@@ -88,7 +88,7 @@ internal static class RalneBexNative
     /// </summary>
     internal static void SubscribeLog(string logPath, string enabledPath)
     {
-        logCallback = delegate (IntPtr line)
+        LogLine callback = delegate (IntPtr line)
         {
             // An exception must never unwind into the core.
             try
@@ -98,8 +98,9 @@ internal static class RalneBexNative
             }
             catch (Exception) { }
         };
-        var code = SubscribeLogLines(logCallback);
-        if (code != 0) { logCallback = null; throw new IOException("TUN_LOG_SUBSCRIBE_FAILED:" + code); }
+        var code = SubscribeLogLines(callback);
+        if (code != 0) throw new IOException("TUN_LOG_SUBSCRIBE_FAILED:" + code);
+        logCallback = callback;
     }
 
     internal static void UnsubscribeLog()
