@@ -295,8 +295,8 @@ public static class ArkTunNativeAdapters {
         // earlier query returned.
         row.Get();
         Guid liveId, expectedId;
-        if (!IsVirtual(row) || !Guid.TryParse(target.Id, out liveId) ||
-            !Guid.TryParse(Value(row, "InterfaceGuid"), out expectedId) ||
+        if (!IsVirtual(row) || !Guid.TryParse(target.Id, out expectedId) ||
+            !Guid.TryParse(Value(row, "InterfaceGuid"), out liveId) ||
             liveId != expectedId || Number(row, "InterfaceIndex") != target.Index)
             throw new IOException("TUN_RESIDUE_CHANGED");
         bool own;
