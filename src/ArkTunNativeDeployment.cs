@@ -2115,7 +2115,7 @@ public static class ArkTunNativeDeployment
             // kernel for the server's pid ties the answer to the process that was already
             // identity-checked.
             if (!GetNamedPipeServerProcessId(pipe.SafePipeHandle, out serverPid) ||
-                (long)serverPid != processId)
+                serverPid != processId)
                 throw new ControlledUpgradeDeferredException("identityMismatch");
             var clock = Stopwatch.StartNew();
             var request = Encoding.ASCII.GetBytes(nonce + "\n");
@@ -2247,33 +2247,33 @@ public static class ArkTunNativeDeployment
         // Only deployed protocols from 30 up to the requested protocol can be upgraded in place. A
         // newer deployed protocol is never downgraded here.
         if (actual < 30 || actual > protocol) return false;
-        var acl = actual != protocol;
+        var olderProtocol = actual != protocol;
         var changed = ResultValue(result, "changedFiles") as string[];
         var mismatches = ResultValue(result, "mismatchReasons") as string[];
         if (changed == null || mismatches == null) return false;
         if (Equals(ResultValue(result, "action"), "reuse")) return VerifiedForReuse(result, protocol);
         if (!Equals(ResultValue(result, "action"), "update") ||
             !Equals(ResultValue(result, "trusted"), false) ||
-            (changed.Length == 0 && !acl)) return false;
+            (changed.Length == 0 && !olderProtocol)) return false;
         var names = new HashSet<string>(StringComparer.Ordinal);
         foreach (var name in changed)
             if (!AllowedName(name) || !names.Add(name)) return false;
         // For example, with two changed files and an older protocol, exactly three mismatch
         // reasons are required.
-        if (mismatches.Length != changed.Length + (acl ? 1 : 0)) return false;
+        if (mismatches.Length != changed.Length + (olderProtocol ? 1 : 0)) return false;
         var files = new HashSet<string>(StringComparer.Ordinal);
-        var seenAcl = false;
+        var seenProtocol = false;
         foreach (var reason in mismatches)
         {
             if (reason == "protocol")
             {
-                if (!acl || seenAcl) return false;
-                seenAcl = true;
+                if (!olderProtocol || seenProtocol) return false;
+                seenProtocol = true;
             }
             else if (reason == null || !reason.StartsWith("file:", StringComparison.Ordinal) ||
                 !names.Contains(reason.Substring(5)) || !files.Add(reason.Substring(5))) return false;
         }
-        return seenAcl == acl && files.Count == changed.Length;
+        return seenProtocol == olderProtocol && files.Count == changed.Length;
     }
 
     internal static Dictionary<string, object> ShellInspectionHistory()
