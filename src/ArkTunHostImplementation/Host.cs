@@ -900,23 +900,23 @@ namespace ArkTunHostImplementation {
         }
         private static void VisitConfiguration(object value,string location,string state) {
             if(value==null||value is string||value is ValueType)return;
-            Dictionary<string,object> list=value as Dictionary<string,object>;
-            if(list==null){ System.Collections.IEnumerable items=value as System.Collections.IEnumerable; if(value is string||!(value is System.Collections.IEnumerable))throw new IOException("TUN_UNTRUSTED_CONFIG_JSON"); foreach(object item in items)VisitConfiguration(item,location+"[]",state);return;}
+            Dictionary<string,object> members=value as Dictionary<string,object>;
+            if(members==null){ System.Collections.IEnumerable items=value as System.Collections.IEnumerable; if(value is string||!(value is System.Collections.IEnumerable))throw new IOException("TUN_UNTRUSTED_CONFIG_JSON"); foreach(object item in items)VisitConfiguration(item,location+"[]",state);return;}
             // Any key ending in path, paths, directory, directories, output or outputs, alone or
             // after an underscore, is refused unless an allowed location was matched above.
             Regex expansion=new Regex("(^|_)(path|paths|directory|directories|output|outputs)$");
-            foreach(string name in new List<string>(list.Keys)){
+            foreach(string name in new List<string>(members.Keys)){
                 string norm=name.ToLowerInvariant(); string path=location.Length==0?norm:location+"."+norm;
                 // Locations are matched case-insensitively, on the lowercased key joined with
                 // dots, with [] for array items, for example "route.rule_set[].path".
-                if(path=="experimental.cache_file.path"){list[name]=Path.Combine(state,"cache.db");continue;}
-                if(path=="log.output"){list.Remove(name);continue;}
+                if(path=="experimental.cache_file.path"){members[name]=Path.Combine(state,"cache.db");continue;}
+                if(path=="log.output"){members.Remove(name);continue;}
                 // A rule-set path must be a string. The bypass-list entry is redirected to
                 // stateDir, and other rule-set paths are kept unchanged.
-                if(path=="route.rule_set[].path"){if(!(list[name] is string))throw new IOException("TUN_UNTRUSTED_CONFIG_PATH"); if(Text(list,"tag")=="bypass-list"){list[name]=Path.Combine(state,"bypass.json");continue;} continue;}
+                if(path=="route.rule_set[].path"){if(!(members[name] is string))throw new IOException("TUN_UNTRUSTED_CONFIG_PATH"); if(Text(members,"tag")=="bypass-list"){members[name]=Path.Combine(state,"bypass.json");continue;} continue;}
                 if(Regex.IsMatch(path,@"^route\.rules\[\](\.rules\[\])*\.(process_path|process_path_regex)$")||path=="outbounds[].transport.path"||path=="inbounds[].transport.path") continue;
                 if(path=="dns.servers[].path") {
-                    string relative=list[name] as string; string type=Text(list,"type");
+                    string relative=members[name] as string; string type=Text(members,"type");
                     // A DNS path is allowed only for https or h3 servers. It must be empty or
                     // start with a single slash and contain no backslash, control character,
                     // space, colon or '#'.
@@ -924,7 +924,7 @@ namespace ArkTunHostImplementation {
                     continue;
                 }
                 if(expansion.IsMatch(norm)||Array.IndexOf(new[]{"external_ui","external_ui_download_url","command","executable","script","plugin","plugin_opts","acme"},norm)>=0)throw new IOException("TUN_UNTRUSTED_CONFIG_PATH:"+path);
-                VisitConfiguration(list[name],path,state);
+                VisitConfiguration(members[name],path,state);
             }
         }
         private static void ValidateReadHandle(SafeFileHandle handle,string expected,bool directory) {
